@@ -1,0 +1,14 @@
+using PrilaRio.Messages.dnaFusion.Bosch.Status;
+using System.Collections.Concurrent;
+
+namespace PrilaRio.dnaFusion.Bosch
+{
+  public enum BoschHardware
+  {
+    Driver,
+    Panel,
+    Area,
+    Point,
+    Output
+  }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Concurrent;
+
+namespace PrilaRio.dnaFusion.Bosch.Status
+{
+  public interface IBoschStatus
+  {
+    BoschStatus[] ConvertToStatus(BoschController controller);
+  }
+}
