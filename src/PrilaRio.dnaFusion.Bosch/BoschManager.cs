@@ -102,8 +102,8 @@ namespace PrilaRio.dnaFusion.Bosch
             _controllers.Clear(true);
             LoadControllers();
 
-            Task.Run((Func<Task>)ProcessQueuedCommands);
             StartListening(SystemMessageQueueName, MessagePattern.Publish);
+            Task.Run((Func<Task>)ProcessQueuedCommands);
         }
 
         private void InitializeDatabase()
@@ -289,7 +289,7 @@ namespace PrilaRio.dnaFusion.Bosch
                                         $"Manager: EditUser: {cmd.Site}.P{cmd.PanelId} - User: {cmd.BoschUserId} - All Panels Version");
                                     using (var context = DNAFusion.DbContext())
                                     {
-                                        var res = context.Bosch_UserGroupLevels.Where(bugl => bugl.UserID == 8915099)
+                                        var res = context.Bosch_UserGroupLevels.Where(bugl => bugl.UserID == cmd.BoschUserId)
                                             .Join(context.Bosch_AreaLevel, ugl => ugl.GroupID, al => al.GroupID,
                                                 (ugl, al) => al.Panel).Distinct();
 

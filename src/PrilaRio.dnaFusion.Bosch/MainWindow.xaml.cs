@@ -1,5 +1,4 @@
 using Gurock.SmartInspect;
-using PrilaRio.Messages.Actions;
 using System;
 using System.ServiceProcess;
 using System.Windows;

@@ -1,4 +1,3 @@
-using PrilaRio.dnaFusion.Bosch.Messages;
 
 namespace PrilaRio.dnaFusion.Bosch
 {

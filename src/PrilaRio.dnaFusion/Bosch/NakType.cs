@@ -1,4 +1,3 @@
-using PrilaRio.Messages.dnaFusion.Bosch.Status;
 using System.Collections.Concurrent;
 using System.Linq;
 
