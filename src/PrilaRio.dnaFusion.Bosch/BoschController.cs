@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Gurock.SmartInspect;
 using PrilaRio.dnaFusion.Bosch.Status;
 
 namespace PrilaRio.dnaFusion.Bosch
@@ -117,7 +116,6 @@ namespace PrilaRio.dnaFusion.Bosch
         private TcpClient _client;
         private NetworkStream _stream;
         private TaskCompletionSource<List<byte>> _pendingReply;
-        private BoschMessageContainer _transmittedMessage;
         private volatile ConnectionState _state = ConnectionState.None;
         private volatile bool _stopping;
         private volatile bool _restart;
@@ -144,12 +142,9 @@ namespace PrilaRio.dnaFusion.Bosch
                 {
                     SetState(ConnectionState.Starting);
                     var client = new TcpClient();
+                    lock (_connectionLock) _client = client;
                     await client.ConnectAsync(_panel.IPAddress, _panel.Port);
-                    lock (_connectionLock)
-                    {
-                        _client = client;
-                        _stream = client.GetStream();
-                    }
+                    lock (_connectionLock) _stream = client.GetStream();
 
                     Task.Run(() => ReadFrames(client.GetStream()));
                     SetState(ConnectionState.Negotiating);
@@ -340,7 +335,6 @@ namespace PrilaRio.dnaFusion.Bosch
                     stream = _stream;
                     if (stream == null) throw new IOException($"Panel {Address} is not connected");
                     _pendingReply = reply;
-                    _transmittedMessage = message;
                 }
 
                 Log.WriteVerbose($"Controller {Address}: sending {message.MessageName}");
