@@ -725,30 +725,22 @@ namespace PrilaRio.dnaFusion.Bosch
             }
         }
 
+        private static bool Changed<TValue>(TValue current, TValue value, Action<TValue> set)
+        {
+            if (EqualityComparer<TValue>.Default.Equals(current, value)) return false;
+            set(value);
+            return true;
+        }
+
         internal BoschStatus[] UpdateAndGenerateStatusFromAreas(Dictionary<ushort, BoschAreaStatus> areaStatuses) =>
-            Update(_areas, areaStatuses.Keys, (id, area) =>
-            {
-                if (area.Status == areaStatuses[id]) return false;
-                area.Status = areaStatuses[id];
-                return true;
-            }, AreaStatusOf);
+            Update(_areas, areaStatuses.Keys, (id, area) => Changed(area.Status, areaStatuses[id], v => area.Status = v), AreaStatusOf);
 
         internal BoschStatus[] UpdateAndGenerateStatusFromAreas(List<AreaReadyStateEntry> readyStates) =>
             Update(_areas, readyStates.Select(r => r.AreaNumber), (id, area) =>
-            {
-                var readyState = readyStates.Last(r => r.AreaNumber == id).AreaReadyState;
-                if (area.ReadyState == readyState) return false;
-                area.ReadyState = readyState;
-                return true;
-            }, AreaStatusOf);
+                Changed(area.ReadyState, readyStates.Last(r => r.AreaNumber == id).AreaReadyState, v => area.ReadyState = v), AreaStatusOf);
 
         internal BoschStatus[] UpdateAndGenerateStatusFromAreas(BoschAlarmPriority alarmPriority, List<ushort> areas) =>
-            Update(_areas, areas ?? new List<ushort>(), (id, area) =>
-            {
-                if (area.AlarmPriority == alarmPriority) return false;
-                area.AlarmPriority = alarmPriority;
-                return true;
-            }, AreaStatusOf);
+            Update(_areas, areas ?? new List<ushort>(), (id, area) => Changed(area.AlarmPriority, alarmPriority, v => area.AlarmPriority = v), AreaStatusOf);
 
         internal BoschStatus[] UpdateAndGenerateStatusFromAreas(List<EventMemoryStateEntry> eventMemory)
         {
@@ -759,20 +751,10 @@ namespace PrilaRio.dnaFusion.Bosch
         }
 
         internal BoschStatus[] UpdateAndGenerateStatusFromPoints(Dictionary<ushort, BoschPointStatus> pointStatuses) =>
-            Update(_points, pointStatuses.Keys, (id, point) =>
-            {
-                if (point.Status == pointStatuses[id]) return false;
-                point.Status = pointStatuses[id];
-                return true;
-            }, PointStatusOf);
+            Update(_points, pointStatuses.Keys, (id, point) => Changed(point.Status, pointStatuses[id], v => point.Status = v), PointStatusOf);
 
         internal BoschStatus[] UpdateAndGenerateStatusFromOutputs(Dictionary<ushort, BoschOutputStatus> outputStatuses) =>
-            Update(_outputs, outputStatuses.Keys, (id, output) =>
-            {
-                if (output.Status == outputStatuses[id]) return false;
-                output.Status = outputStatuses[id];
-                return true;
-            }, OutputStatusOf);
+            Update(_outputs, outputStatuses.Keys, (id, output) => Changed(output.Status, outputStatuses[id], v => output.Status = v), OutputStatusOf);
 
         #endregion
 
@@ -850,11 +832,7 @@ namespace PrilaRio.dnaFusion.Bosch
                     await Send(Frame(command is Command.BypassPoint ? BypassPoints : UnbypassPoints, Numbers(command.PointId)));
                     var bypassed = await ReadBypassedPoints();
                     SendStatus(Update(_points, _points.Keys.ToList(), (id, point) =>
-                    {
-                        if (point.Bypassed == bypassed.Contains(id)) return false;
-                        point.Bypassed = !point.Bypassed;
-                        return true;
-                    }, PointStatusOf));
+                        Changed(point.Bypassed, bypassed.Contains(id), v => point.Bypassed = v), PointStatusOf));
                     break;
                 case Command.ActivateOutput _:
                 case Command.DeactivateOutput _:
