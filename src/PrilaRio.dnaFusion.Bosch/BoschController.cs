@@ -843,15 +843,17 @@ namespace PrilaRio.dnaFusion.Bosch
                     break;
                 case Command.AddUser _:
                 case Command.EditUser _:
-                    await SendUser(command.BoschUserId);
+                    using (var context = DNAFusion.DbContext())
+                        await SendUser(context, command.BoschUserId);
                     break;
                 case Command.RemoveUser _:
                     await AskPermission(DeleteUserAuthority);
                     await Send(Frame(DeleteUser, Numbers(command.BoschUserId)));
                     break;
                 case Command.DownloadAllUsers _:
-                    foreach (var user in UsersOfPanel())
-                        await SendUser(user);
+                    using (var context = DNAFusion.DbContext())
+                        foreach (var user in UsersOfPanel(context))
+                            await SendUser(context, user);
                     break;
                 default:
                     var areaMask = new byte[(command.AreaId - 1) / 8 + 1];
@@ -868,34 +870,23 @@ namespace PrilaRio.dnaFusion.Bosch
                 throw new InvalidOperationException($"Panel {Address} refused permission {authority:x2}");
         }
 
-        private List<int> UsersOfPanel()
-        {
-            using (var context = DNAFusion.DbContext())
-            {
-                return context.Bosch_UserGroupLevels
-                    .Join(context.Bosch_AreaLevel.Where(al => al.Panel == _panel.ID), ugl => ugl.GroupID, al => al.GroupID, (ugl, al) => ugl.UserID)
-                    .Distinct().ToList();
-            }
-        }
+        private List<int> UsersOfPanel(dnaModel context) =>
+            context.Bosch_UserGroupLevels
+                .Join(context.Bosch_AreaLevel.Where(al => al.Panel == _panel.ID), ugl => ugl.GroupID, al => al.GroupID, (ugl, al) => ugl.UserID)
+                .Distinct().ToList();
 
         /// <summary>
         /// Puts a user on the panel as the database has it: passcode, authority per area, and cards
         /// </summary>
-        private async Task SendUser(int userId)
+        private async Task SendUser(dnaModel context, int userId)
         {
-            Bosch_User user;
-            Dictionary<int, int> levels;
-            List<CardInfo> cards;
-            using (var context = DNAFusion.DbContext())
-            {
-                user = context.Bosch_User.FirstOrDefault(u => u.ID == userId)
+            var user = context.Bosch_User.FirstOrDefault(u => u.ID == userId)
                        ?? throw new InvalidOperationException($"User {userId} is not in the database");
-                levels = context.Bosch_UserGroupLevels.Where(ugl => ugl.UserID == userId)
-                    .Join(context.Bosch_AreaLevel.Where(al => al.Panel == _panel.ID), ugl => ugl.GroupID, al => al.GroupID, (ugl, al) => al)
-                    .GroupBy(al => al.Area).ToDictionary(g => g.Key, g => g.Max(al => al.Level));
-                cards = context.Bosch_UserCard.Where(c => c.UserID == userId)
-                    .Select(c => new CardInfo { KeyCardId = c.KeyCardId, Number = c.Number }).ToList();
-            }
+            var levels = context.Bosch_UserGroupLevels.Where(ugl => ugl.UserID == userId)
+                .Join(context.Bosch_AreaLevel.Where(al => al.Panel == _panel.ID), ugl => ugl.GroupID, al => al.GroupID, (ugl, al) => al)
+                .GroupBy(al => al.Area).ToDictionary(g => g.Key, g => g.Max(al => al.Level));
+            var cards = context.Bosch_UserCard.Where(c => c.UserID == userId)
+                .Select(c => new CardInfo { KeyCardId = c.KeyCardId, Number = c.Number }).ToList();
 
             if (!levels.Any())
                 throw new InvalidOperationException($"User {userId} ({user.Name}) has no authority on panel {Address}");
