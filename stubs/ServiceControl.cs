@@ -34,6 +34,8 @@ namespace PrilaRio.StandIns
 
             // what Program.Main does before it hands the service to the SCM, less what needs Windows
             var program = driver.GetType("PrilaRio.dnaFusion.Bosch.Program");
+            program.GetMethod("SetupSi", Hidden).Invoke(null, null);
+            program.GetMethod("SetupSiTrace", Hidden).Invoke(null, null);
             program.GetMethod("InitializeDatabase", Hidden).Invoke(null, null);
 
             var service = Activator.CreateInstance(driver.GetType("PrilaRio.dnaFusion.Bosch.Service1"));
