@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using PrilaRio.dnaFusion.Bosch.Status;
@@ -44,6 +45,9 @@ namespace PrilaRio.dnaFusion.Bosch.Tests
                 Thread.Sleep(500);
                 Assert.Equal(new byte[] { 0x01, 0x06 }, driver.Panels[0].Received);
                 Assert.DoesNotContain(driver.Statuses(), s => s.Online == true);
+
+                driver.Send(new Command.SendStatus { PanelId = driver.PanelIds[0] });
+                driver.WaitFor(s => s.Any(x => x.Type == "Panel" && x.Online == false));
             }
         }
 
@@ -59,6 +63,21 @@ namespace PrilaRio.dnaFusion.Bosch.Tests
                 Assert.Equal(1, status.PointId);
                 Assert.Equal(BoschPointStatus.Short, status.PointStatus);
             }
+        }
+
+        [Fact]
+        public void EventLogEntryWithMissizedTextEndsTheReport()
+        {
+            var entry = new byte[25];
+            entry[24] = 3;
+            var payload = new List<byte> { 3 };
+            payload.AddRange(entry.Concat(new byte[] { (byte)'H', (byte)'i', 0 }));
+            entry[23] = 1;
+            payload.AddRange(entry.Concat(new byte[] { (byte)'X', (byte)'X' }));
+
+            var report = new EventLogAsyncReport(payload, out var processed);
+            Assert.Equal(new[] { "Hi" }, report.EventEntries.Select(e => e.LogEntry));
+            Assert.Equal(0, processed);
         }
 
         [Fact]

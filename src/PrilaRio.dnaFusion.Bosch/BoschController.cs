@@ -794,10 +794,14 @@ namespace PrilaRio.dnaFusion.Bosch
         }
 
         /// <summary>
-        /// Queues a command ahead of the controller's routine requests; the task ends when the panel has taken it
+        /// Queues a command ahead of the controller's routine requests; the task ends when the panel has taken it.
+        /// A SendStatus while the panel is not running publishes the model at once, offline panel included
         /// </summary>
         public Task AddPriorityCommandToQueue(Command.Message command)
         {
+            if (command is Command.SendStatus && _state != ConnectionState.Running)
+                return ExecuteCommand(command);
+
             var item = Tuple.Create(command, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously));
             if (_state != ConnectionState.Running)
             {

@@ -103,7 +103,8 @@ namespace PrilaRio.dnaFusion.Bosch
             LoadControllers();
 
             StartListening(SystemMessageQueueName, MessagePattern.Publish);
-            Task.Run((Func<Task>)ProcessQueuedCommands);
+            var cancellationToken = _cancellationTokenSource.Token;
+            Task.Run(() => ProcessQueuedCommands(cancellationToken));
         }
 
         private void InitializeDatabase()
@@ -139,11 +140,11 @@ namespace PrilaRio.dnaFusion.Bosch
             StopListening();
         }
 
-        private async void LoadControllers()
+        private void LoadControllers()
         {
             using (var context = DNAFusion.DbContext())
             {
-                await LoadControllers(context);
+                LoadControllers(context).GetAwaiter().GetResult();
             }
         }
 
@@ -193,11 +194,11 @@ namespace PrilaRio.dnaFusion.Bosch
             _messageHandler.Register<Command.SilenceBells>(HandleSilenceBells);
         }
 
-        private async Task ProcessQueuedCommands()
+        private async Task ProcessQueuedCommands(CancellationToken cancellationToken)
         {
             Log.WriteLine("Manager: Starting ProcessQueuedCommands()");
 
-            while (!_cancellationTokenSource.IsCancellationRequested)
+            while (!cancellationToken.IsCancellationRequested)
             {
                 var retries = 0;
 

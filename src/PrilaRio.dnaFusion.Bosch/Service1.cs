@@ -53,7 +53,9 @@ namespace PrilaRio.dnaFusion.Bosch
 
         public static void RestartService(string name, int timeout)
         {
-            StopService(name, timeout);
+            using (var service = new ServiceController(name))
+                if (service.Status != ServiceControllerStatus.Stopped)
+                    StopService(name, timeout);
             StartService(name, timeout);
         }
     }

@@ -86,7 +86,8 @@ namespace PrilaRio.dnaFusion.Bosch {
       }
       catch (Exception ex) {
         SiAuto.Main.LogException(ex);
-        System.Windows.MessageBox.Show(ex.Message);
+        if (Environment.UserInteractive)
+          System.Windows.MessageBox.Show(ex.Message);
       }
       finally {
         SiAuto.Main.LeaveProcess("dnaFusion Bosch");

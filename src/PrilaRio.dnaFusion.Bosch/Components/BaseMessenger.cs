@@ -85,7 +85,7 @@ namespace PrilaRio.dnaFusion.Bosch
 
             ActionExtensions.RepeatEvery(() =>
             {
-                ProcessDeadLetter();
+                ProcessDeadLetter().Wait();
             }, TimeSpan.FromMinutes(5), cancellationToken);
         }
 
@@ -153,7 +153,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 throw;
             }
 
-            message.Status.Successful = true;
+            message.Status.Successful = !message.Status.Expired;
             message.Status.Stopped = DateTime.Now;
 
             SendCommandStatus(message.Status);
@@ -294,6 +294,10 @@ namespace PrilaRio.dnaFusion.Bosch
                         SiSession.LogException(ex);
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                SiSession.LogException(ex);
             }
             finally
             {

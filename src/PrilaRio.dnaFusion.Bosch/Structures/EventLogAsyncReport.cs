@@ -84,6 +84,7 @@ namespace PrilaRio.dnaFusion.Bosch
                      {
                 Log.WriteLine("Missized Log Entry Text!  Should never happen breaking.");
                          bytesProcessed=0;
+                         break;
                      }
                      if (bytesProcessed - inProcess > 0)
                      {

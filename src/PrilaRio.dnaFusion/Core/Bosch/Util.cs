@@ -35,7 +35,7 @@ namespace PrilaRio.dnaFusion.Bosch {
       return (uint)((nSite << BP_SITE_OFFSET) | ((int)(BoschHardware.Output) << BP_TYPE_OFFSET) | nPanelId | (nPointId << BP_POINTID_OFFSET));
     }
     public static int SiteId(uint key) {
-      return ((int)key & unchecked((int)BP_SITE_MASK)) >> BP_SITE_OFFSET;
+      return (int)((key & BP_SITE_MASK) >> BP_SITE_OFFSET);
     }
     public static int PanelId(uint key) {
       return (int)key & BP_PANELID_MASK;

@@ -23,7 +23,7 @@ namespace PrilaRio.dnaFusion.Bosch
             if (asyncMessage.Count > 0)
             {
                 var changeCount = asyncMessage[bytesProcessed++];
-                while (changeCount-- > 0 && bytesProcessed < asyncMessage.Count)
+                while (changeCount-- > 0 && bytesProcessed + 3 <= asyncMessage.Count)
                 {
                     /* We want to update the devices named in this collection and this collection alone, not trigger a general status update */
                     var pointNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);

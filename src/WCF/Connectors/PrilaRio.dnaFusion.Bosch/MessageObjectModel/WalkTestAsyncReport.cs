@@ -29,7 +29,7 @@ namespace PrilaRio.dnaFusion.Bosch
             if (asyncMessage.Count > 0)
             {
                 var changeCount = asyncMessage[bytesProcessed++];
-                while (changeCount-- > 0 && bytesProcessed < asyncMessage.Count)
+                while (changeCount-- > 0 && bytesProcessed + 5 <= asyncMessage.Count)
                 {
                     var untestedPoints = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                     var pointNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
