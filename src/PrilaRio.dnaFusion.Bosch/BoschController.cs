@@ -799,12 +799,10 @@ namespace PrilaRio.dnaFusion.Bosch
         /// </summary>
         public Task AddPriorityCommandToQueue(Command.Message command)
         {
-            if (command is Command.SendStatus && _state != ConnectionState.Running)
-                return ExecuteCommand(command);
-
             var item = Tuple.Create(command, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously));
             if (_state != ConnectionState.Running)
             {
+                if (command is Command.SendStatus) return ExecuteCommand(command);
                 Log.WriteLineWarning($"Controller {Address}: {command.GetType().Name} not run, the panel is {_state}");
                 item.Item2.SetException(new InvalidOperationException($"Panel {Address} is not connected"));
                 return item.Item2.Task;
