@@ -274,11 +274,11 @@ namespace PrilaRio.dnaFusion.Bosch
                             case Command.AddUser cmd:
                                 Log.WriteLine(
                                     $"Manager: Processing AddUser: {cmd.Site}.P{cmd.PanelId} - User: {cmd.BoschUserId}");
-                                var controller1 =
+                                var pairAddUser =
                                     _controllers.FirstOrDefault(item => item.Key == cmd.PanelId);
-                                if (controller1.Value != null)
+                                if (pairAddUser.Value != null)
                                     // Add the new user
-                                    controller1.Value.AddUserCommand(cmd);
+                                    pairAddUser.Value.AddUserCommand(cmd);
                                 break;
                             case Command.EditUser cmd:
                                 Log.WriteLine(
@@ -306,11 +306,11 @@ namespace PrilaRio.dnaFusion.Bosch
                                 {
                                     Log.WriteLine(
                                         $"Manager: Processed EditUser: {cmd.Site}.P{panelId} - User: {cmd.BoschUserId}");
-                                    var controller1s =
+                                    var controllerPairs =
                                         _controllers
                                             .Where(item => item.Key == panelId);
 
-                                    foreach (var controllerPair in controller1s)
+                                    foreach (var controllerPair in controllerPairs)
                                     {
                                         cmd.PanelId = panelId;
                                         if (cmd.Site == 0)

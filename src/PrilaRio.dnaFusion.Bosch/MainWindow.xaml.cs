@@ -8,14 +8,14 @@ namespace PrilaRio.dnaFusion.Bosch {
     public MainWindow() {
       InitializeComponent();
 
-      var bc = new BoschManager();
-      DataContext = bc;
-      bc.Start();
+      var manager = new BoschManager();
+      DataContext = manager;
+      manager.Start();
 
-      Closed += Window1_Closed;
+      Closed += MainWindow_Closed;
     }
 
-    private void Window1_Closed(object sender, EventArgs e) {
+    private void MainWindow_Closed(object sender, EventArgs e) {
       if (!(DataContext is BoschManager m)) return;
       m.Stop();
       DataContext = null;

@@ -17,13 +17,13 @@ namespace PrilaRio.dnaFusion.Bosch
         public ushort PointNumber { get; set; }
         public string PointName { get; set; }
 
-        public PointNameReport(List<byte> outputNumberAsBytes, List<byte> messageDataBytes)
+        public PointNameReport(List<byte> pointNumberAsBytes, List<byte> messageDataBytes)
         {
             PointNumber = 0;
 
-            if (outputNumberAsBytes != null && outputNumberAsBytes.Count == 2)
+            if (pointNumberAsBytes != null && pointNumberAsBytes.Count == 2)
             {
-                PointNumber = (ushort)((outputNumberAsBytes[0] << 8) + outputNumberAsBytes[1]);
+                PointNumber = (ushort)((pointNumberAsBytes[0] << 8) + pointNumberAsBytes[1]);
             }
 
             if (messageDataBytes.Count > 0)

@@ -44,14 +44,14 @@ namespace PrilaRio.dnaFusion.Bosch {
             (sender, certificate, chain, policyErrors) => policyErrors == SslPolicyErrors.None
             );
 
-        var mutexsec = new MutexAccessRule(
+        var mutexAccessRule = new MutexAccessRule(
           new SecurityIdentifier(WellKnownSidType.WorldSid, null),
           System.Security.AccessControl.MutexRights.FullControl,
           AccessControlType.Allow);
 
-        var mutexsec2 = new MutexSecurity();
-        mutexsec2.AddAccessRule(mutexsec);
-        using (var aMutex = new Mutex(false, @"Global\PrilaRio.Bosch.Driver", out var mCreated, mutexsec2)) { // unique to driver
+        var mutexSecurity = new MutexSecurity();
+        mutexSecurity.AddAccessRule(mutexAccessRule);
+        using (var aMutex = new Mutex(false, @"Global\PrilaRio.Bosch.Driver", out var mCreated, mutexSecurity)) { // unique to driver
 
           var gotMutex = false;
           try {

@@ -31,8 +31,8 @@ namespace PrilaRio.dnaFusion.Bosch {
     public static uint MakePointKey(int nSite, int nPanelId, int nAreaId, int nPointId) {
       return (uint)((nSite << BP_SITE_OFFSET) | ((int)(BoschHardware.Point) << BP_TYPE_OFFSET) | nPanelId | (nAreaId << BP_AREAID_OFFSET) | (nPointId << BP_POINTID_OFFSET));
     }
-    public static uint MakeOutputKey(int nSite, int nPanelId, int nPointId) {
-      return (uint)((nSite << BP_SITE_OFFSET) | ((int)(BoschHardware.Output) << BP_TYPE_OFFSET) | nPanelId | (nPointId << BP_POINTID_OFFSET));
+    public static uint MakeOutputKey(int nSite, int nPanelId, int nOutputId) {
+      return (uint)((nSite << BP_SITE_OFFSET) | ((int)(BoschHardware.Output) << BP_TYPE_OFFSET) | nPanelId | (nOutputId << BP_OUTPUTID_OFFSET));
     }
     public static int SiteId(uint key) {
       return (int)((key & BP_SITE_MASK) >> BP_SITE_OFFSET);
@@ -47,7 +47,7 @@ namespace PrilaRio.dnaFusion.Bosch {
       return ((int)key & BP_POINTID_MASK) >> BP_POINTID_OFFSET;
     }
     public static int OutputId(uint key) {
-      return ((int)key & BP_POINTID_MASK) >> BP_POINTID_OFFSET;
+      return ((int)key & BP_OUTPUTID_MASK) >> BP_OUTPUTID_OFFSET;
     }
     public static BoschHardware HardwareType(uint key) {
       return (BoschHardware)((key & BP_TYPE_MASK) >> BP_TYPE_OFFSET);
@@ -58,7 +58,7 @@ namespace PrilaRio.dnaFusion.Bosch {
         case BoschHardware.Panel: s = string.Format("{0}.P{1}", SiteId(key), PanelId(key)); break;
         case BoschHardware.Area: s = string.Format("{0}.P{1}.A{2}", SiteId(key), PanelId(key), AreaId(key)); break;
         case BoschHardware.Point: s = string.Format("{0}.P{1}.A{2}.{3}", SiteId(key), PanelId(key), AreaId(key), PointId(key)); break;
-        case BoschHardware.Output: s = string.Format("{0}.P{1}.O{2}", SiteId(key), PanelId(key), PointId(key)); break;
+        case BoschHardware.Output: s = string.Format("{0}.P{1}.O{2}", SiteId(key), PanelId(key), OutputId(key)); break;
         default: break;
       }
       return s;

@@ -37,7 +37,7 @@ namespace PrilaRio.dnaFusion.Bosch
 
                     Gurock.SmartInspect.SiAuto.Main.LogMessage(string.Format("[Date Test] Raw timestamp {0:x8} - Adjusted {1:x8}", timestamp, adjusted));
                     timestamp<<=6;
-                    DateTime ToReturn;
+                    DateTime eventTime;
                      int year = (int)((timestamp & 0xfc000000) >> 26) + 2010;
                      int month = (((int)timestamp & 0x03c00000) >> 22) + 1;
                      int day = (((int)timestamp & 0x003e0000) >> 17) + 1;
@@ -47,20 +47,20 @@ namespace PrilaRio.dnaFusion.Bosch
                      try
                      {
                          Gurock.SmartInspect.SiAuto.Main.LogMessage(string.Format("[Date Test] {0}-{1}-{2} {3}:{4}:{5}", month,day,year,hour,minute, second));
-                         ToReturn = new DateTime(year,
+                         eventTime = new DateTime(year,
                                                       month,
                                                       day,
                                                       hour,
                                                       minute,
                                                       second,
                                                       DateTimeKind.Local);
-                                      Gurock.SmartInspect.SiAuto.Main.LogMessage(string.Format("[Date Test] Event Date/Time - {0}", ToReturn));
+                                      Gurock.SmartInspect.SiAuto.Main.LogMessage(string.Format("[Date Test] Event Date/Time - {0}", eventTime));
                          
                      }
                      catch (Exception)
                      {
                          Gurock.SmartInspect.SiAuto.Main.LogError(string.Format("Error converting date - {0}-{1}-{2} {3}:{4}:{5}", month,day,year,hour,minute, second));
-                         ToReturn = DateTime.Now;
+                         eventTime = DateTime.Now;
                      }
                     
               //ContactID
@@ -96,7 +96,7 @@ namespace PrilaRio.dnaFusion.Bosch
                              Param1 = param1,
                              Param2 = param2,
                              Param3 = param3,
-                             EventTime = ToReturn,
+                             EventTime = eventTime,
                              ContactID = contactId,
                              LogEntry = logEntry
                          };
