@@ -27,7 +27,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 {
                     /* We want to update the devices named in this collection and this collection alone, not trigger a general status update */
                     var outputNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                    var outputStatus = (BoschOutputStatus)(asyncMessage[bytesProcessed++] > 0 ? BoschOutputStatus.Active : BoschOutputStatus.Inactive);
+                    var outputStatus = asyncMessage[bytesProcessed++] > 0 ? BoschOutputStatus.Active : BoschOutputStatus.Inactive;
                     OutputStatuses.Add(outputNumber, outputStatus);
                 }
             }

@@ -28,7 +28,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 {
                     for (int bitNumber = 7; bitNumber >= 0; bitNumber--)
                     {
-                        OutputStatuses.Add((ushort)(block * 8 + (8 - bitNumber)), (BoschOutputStatus)((byteValue & (1 << bitNumber)) > 0 ? BoschOutputStatus.Active : BoschOutputStatus.Inactive));
+                        OutputStatuses.Add((ushort)(block * 8 + (8 - bitNumber)), (byteValue & (1 << bitNumber)) > 0 ? BoschOutputStatus.Active : BoschOutputStatus.Inactive);
                     }
 
                     block++;

@@ -24,7 +24,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 {
                      int inProcess = bytesProcessed;
                     
-                     ushort areaNumber = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort areaNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                      
                      BoschAreaReadyState readyState = BoschAreaReadyState.NotReady;
                      switch (asyncMessage[bytesProcessed++])
@@ -41,7 +41,7 @@ namespace PrilaRio.dnaFusion.Bosch
                              break;
                      }
                      
-                    ushort numberFaults = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                    ushort numberFaults = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                     
                     if (bytesProcessed - inProcess > 0)
                     {

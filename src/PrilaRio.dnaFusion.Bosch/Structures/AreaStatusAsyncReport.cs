@@ -21,7 +21,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 var areaCount = asyncMessage[bytesProcessed++];
                 while (areaCount-- > 0 && bytesProcessed + 3 <= asyncMessage.Count)
                 {
-                    ushort areaNumber = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                    ushort areaNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                     BoschAreaStatus status = BoschAreaStatus.Unknown;
 
                     switch (asyncMessage[bytesProcessed++])

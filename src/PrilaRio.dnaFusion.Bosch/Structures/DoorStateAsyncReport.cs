@@ -20,7 +20,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 int doorCount = asyncMessage[bytesProcessed++];
                 while(doorCount-- > 0 && bytesProcessed + 3 <= asyncMessage.Count)
                 {
-                     ushort doorNumber = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort doorNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                                          
                      byte stateBits = asyncMessage[bytesProcessed++];
                      DoorStateEntry entry = new DoorStateEntry()

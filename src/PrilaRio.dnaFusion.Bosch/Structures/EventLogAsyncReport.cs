@@ -25,14 +25,14 @@ namespace PrilaRio.dnaFusion.Bosch
                 {
                      int inProcess = bytesProcessed;
                     
-                     uint eventLogNumber = (uint)(((int)asyncMessage[bytesProcessed++] << 24) + ((int)asyncMessage[bytesProcessed++] << 16) + ((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                     ushort eventId = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                     ushort areaNumber = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                     ushort param1 = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                     ushort param2 = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
-                     ushort param3 = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     uint eventLogNumber = (uint)((asyncMessage[bytesProcessed++] << 24) + (asyncMessage[bytesProcessed++] << 16) + (asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort eventId = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort areaNumber = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort param1 = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort param2 = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     ushort param3 = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                                           
-                     uint timestamp = (uint)(((int)asyncMessage[bytesProcessed++] << 24) + ((int)asyncMessage[bytesProcessed++] << 16) + ((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                     uint timestamp = (uint)((asyncMessage[bytesProcessed++] << 24) + (asyncMessage[bytesProcessed++] << 16) + (asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
                     uint adjusted = timestamp<<6;
 
                     Gurock.SmartInspect.SiAuto.Main.LogMessage(string.Format("[Date Test] Raw timestamp {0:x8} - Adjusted {1:x8}", timestamp, adjusted));
@@ -70,7 +70,7 @@ namespace PrilaRio.dnaFusion.Bosch
               //jump empty
               bytesProcessed = bytesProcessed + 1;
                      //log Entry Length
-              ushort logEntryLength = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+              ushort logEntryLength = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
 
                      //log Entry
                      string logEntry = "";

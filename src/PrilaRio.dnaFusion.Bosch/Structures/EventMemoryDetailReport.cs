@@ -20,7 +20,7 @@ namespace PrilaRio.dnaFusion.Bosch
                 Areas = new List<ushort>();
                 for (int i = 0; i <= messageDataBytes.Count - 5; i += 5)
                 {
-                    Areas.Add((ushort)(((int)messageDataBytes[i] << 8) + messageDataBytes[i + 1]));
+                    Areas.Add((ushort)((messageDataBytes[i] << 8) + messageDataBytes[i + 1]));
                     Log.WriteLine("Area {0} is in {1}", Areas.Last(), AlarmPriority);
                 }
             }

@@ -60,7 +60,7 @@ namespace PrilaRio.dnaFusion.Bosch
                             priority = BoschAlarmPriority.NoPriority;
                             break;
                     }
-                    ushort areaCount = (ushort)(((int)asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
+                    ushort areaCount = (ushort)((asyncMessage[bytesProcessed++] << 8) + asyncMessage[bytesProcessed++]);
 
                     EventMemoryStateEntry entry = new EventMemoryStateEntry { AlarmPriority = priority, AlarmCount = areaCount };
                     EventMemoryStateEntries.Add(entry);
