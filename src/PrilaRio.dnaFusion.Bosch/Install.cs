@@ -82,7 +82,7 @@ namespace PrilaRio.dnaFusion.Bosch {
 
   internal class ControlSubOptions {
     public ControlSubOptions() {
-      Name = "PrilaRio.dnaFusion.Bosch2";
+      Name = Service1.DefaultServiceName;
       Timeout = 5000;
     }
 
